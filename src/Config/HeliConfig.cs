@@ -7,6 +7,7 @@
  * InvalidateModelCache is called.
  */
 using System.Collections.Generic;
+using BetterHeliControls.Flight;
 using Newtonsoft.Json;
 using UnityEngine;
 
