@@ -143,7 +143,9 @@ public static class PlayerActionData
     }
 }
 
-/// <summary>The game's vehicle actions: its own stick axes, bound to the pad's sticks.</summary>
+/// <summary>The game's vehicle actions: its own stick axes, bound to the pad's sticks. LeftStick's Y
+/// grows as the stick is pulled back, as the mod's reading of it needs (pitch = -Y, where a positive
+/// pitch dips the nose).</summary>
 public class PlayerActionsVehicle : PlayerActionSet
 {
     public readonly PlayerTwoAxisAction LeftStick, Look;
@@ -151,7 +153,7 @@ public class PlayerActionsVehicle : PlayerActionSet
 
     public PlayerActionsVehicle()
     {
-        LeftStick = Stick("Move", InputControlType.LeftStickLeft, InputControlType.LeftStickRight, InputControlType.LeftStickDown, InputControlType.LeftStickUp);
+        LeftStick = Stick("Move", InputControlType.LeftStickLeft, InputControlType.LeftStickRight, InputControlType.LeftStickUp, InputControlType.LeftStickDown);
         Look = Stick("Look", InputControlType.RightStickLeft, InputControlType.RightStickRight, InputControlType.RightStickDown, InputControlType.RightStickUp);
     }
 

@@ -114,7 +114,8 @@ public class XUiC_OptionEntryCustom : XUiController
 public class XUiC_ComboBox<T> : XUiController
 {
     public T Value;
-    public override string ToString() => Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture);
+    public override string ToString()
+        => Value is IFormattable f ? f.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) : Value?.ToString();
 }
 
 public class XUiC_ComboBoxFloat : XUiC_ComboBox<double> { }
