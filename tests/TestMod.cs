@@ -30,6 +30,7 @@ namespace BetterHeliControls.Tests
             // The game finds the mod's assembly already loaded: the one these tests call.
             _ = typeof(ModEntry).Assembly;
             StartLog = Capture(() => Game.LoadMods(Folder));
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Folder, true);
         }
 
         public static string Capture(Action action)
