@@ -175,7 +175,7 @@ namespace Example
             bool assists = (bool)ModType("Flight.FlightAssists").GetProperty("Enabled").GetValue(null);
             float rpm = Vehicle.motors.Select(m => m.rpm).FirstOrDefault();
             return FormattableString.Invariant(
-                $"height {Vehicle.position.y - World.GetHeightAt(0f, 0f):0.00} m  vel {Vehicle.vehicleRB.velocity}  angvel {Vehicle.vehicleRB.angularVelocity}  pitch {pitch:0.0}  bank {bank:0.0}  spool {(float)state.RotorSpool:0.00}  rpm {rpm:0}  assists {(assists ? "on" : "off")}");
+                $"height {Vehicle.position.y - World.GetHeightAt(Vehicle.position.x, Vehicle.position.z):0.00} m  vel {Vehicle.vehicleRB.velocity}  angvel {Vehicle.vehicleRB.angularVelocity}  pitch {pitch:0.0}  bank {bank:0.0}  spool {(float)state.RotorSpool:0.00}  rpm {rpm:0}  assists {(assists ? "on" : "off")}");
         }
 
         private static Type ModType(string name) => AppDomain.CurrentDomain.GetAssemblies()

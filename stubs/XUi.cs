@@ -210,10 +210,10 @@ public class GUIWindowManager
 
     private static bool BuildGroup(XUiController root)
     {
-        var files = XUi.ModFolders.Select(f => Path.Combine(f, "Config", "XUi")).Where(Directory.Exists).ToList();
-        var windows = files.Where(d => File.Exists(Path.Combine(d, "windows.xml")))
+        var folders = XUi.ModFolders.Select(f => Path.Combine(f, "Config", "XUi")).Where(Directory.Exists).ToList();
+        var windows = folders.Where(d => File.Exists(Path.Combine(d, "windows.xml")))
             .SelectMany(d => XDocument.Load(Path.Combine(d, "windows.xml")).Descendants("window")).ToList();
-        var group = files.Where(d => File.Exists(Path.Combine(d, "xui.xml")))
+        var group = folders.Where(d => File.Exists(Path.Combine(d, "xui.xml")))
             .SelectMany(d => XDocument.Load(Path.Combine(d, "xui.xml")).Descendants("window_group"))
             .FirstOrDefault(g => (string)g.Attribute("name") == root.Id);
         if (group == null) return false;
