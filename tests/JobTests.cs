@@ -64,6 +64,8 @@ namespace BetterHeliControls.Tests
             Assert.Contains("neutralised vanilla tilt/drag assists for vehicleDetectHeli", log);
             Assert.Equal(0f, game.Vehicle.vehicle.tiltUpForce);
             Assert.True(game.Vehicle.position.y > 0.5f);
+            game.Play("spawn vehicleDetectHeli heli", "frames 1");          // a second one of the class
+            Assert.Equal(0f, game.Vehicle.vehicle.tiltUpForce);
 
             log = game.Play("spawn vehicleDetectCar car", "frames 200");
             Assert.Contains("vehicleDetectCar: left on vanilla physics", log);

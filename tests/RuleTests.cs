@@ -105,7 +105,8 @@ namespace BetterHeliControls.Tests
 
             var again = Vehicle("clsCarShaped", 0, 0f, 0f, 1f);
             again.entityClass = trigger6.entityClass;                     // decided once per class
-            Assert.Equal("", TestMod.Capture(() => Assert.True(HeliRegistry.IsHelicopter(again))));
+            Assert.DoesNotContain("using helicopter", TestMod.Capture(() => Assert.True(HeliRegistry.IsHelicopter(again))));
+            Assert.Equal(0f, again.vehicle.tiltUpForce);
         }
 
         [Fact]

@@ -1,9 +1,9 @@
 /*
  * Decides which vehicles get the helicopter flight model and keeps each vehicle's FlightState.
  * State sits in a weak table keyed by the vehicle object, so it is created on first request and
- * goes away with the vehicle. Classification runs once per entity class id and is cached; the
- * vehicle that triggers it also gets the game's tilt and drag settings reset if it is a
- * helicopter. InvalidateCache makes both happen again on the next check.
+ * goes away with the vehicle. Classification runs once per entity class id and is cached; each
+ * helicopter, until it has a state, also gets the game's tilt and drag settings reset.
+ * InvalidateCache makes classification happen again on the next check.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -31,9 +31,13 @@ namespace BetterHeliControls.Flight
             if (veh?.forces == null || veh.vehicleRB == null) return false;
 
             int cls = veh.entityClass;
-            // A cache hit returns before logging and neutralising, so those run once per class
-            // until the cache is cleared.
-            if (ClassifyCache.TryGetValue(cls, out bool known)) return known;
+            // A cache hit returns before logging, so that runs once per class until the cache is
+            // cleared; a helicopter that has no state yet is a new vehicle and is neutralised.
+            if (ClassifyCache.TryGetValue(cls, out bool known))
+            {
+                if (known && !States.TryGetValue(veh, out _)) NeutraliseVanillaAssists(veh);
+                return known;
+            }
 
             bool result = Classify(veh);
             ClassifyCache[cls] = result;
@@ -43,8 +47,8 @@ namespace BetterHeliControls.Flight
             return result;
         }
 
-        /// <summary>Zero vanilla's always-on tilt and air-drag assists once, at detection, so only this
-        /// mod's drag and levelling act on the airframe.</summary>
+        /// <summary>Zero vanilla's always-on tilt and air-drag assists once a vehicle, at detection, so
+        /// only this mod's drag and levelling act on the airframe.</summary>
         private static void NeutraliseVanillaAssists(EntityVehicle veh)
         {
             Vehicle v = veh.vehicle;
