@@ -143,9 +143,8 @@ public static class PlayerActionData
     }
 }
 
-/// <summary>The game's vehicle actions: its own stick axes, bound to the pad's sticks. LeftStick's Y
-/// grows as the stick is pulled back, as the mod's reading of it needs (pitch = -Y, where a positive
-/// pitch dips the nose).</summary>
+/// <summary>The game's vehicle actions: its own stick axes, bound to the pad's sticks. Each Y grows
+/// as its stick is pushed up.</summary>
 public class PlayerActionsVehicle : PlayerActionSet
 {
     public readonly PlayerTwoAxisAction LeftStick, Look;
@@ -153,7 +152,7 @@ public class PlayerActionsVehicle : PlayerActionSet
 
     public PlayerActionsVehicle()
     {
-        LeftStick = Stick("Move", InputControlType.LeftStickLeft, InputControlType.LeftStickRight, InputControlType.LeftStickUp, InputControlType.LeftStickDown);
+        LeftStick = Stick("Move", InputControlType.LeftStickLeft, InputControlType.LeftStickRight, InputControlType.LeftStickDown, InputControlType.LeftStickUp);
         Look = Stick("Look", InputControlType.RightStickLeft, InputControlType.RightStickRight, InputControlType.RightStickDown, InputControlType.RightStickUp);
     }
 

@@ -103,6 +103,8 @@ namespace BetterHeliControls.Tests
             game.Play("release I", "pad LeftStickRight 1", "frames 1");
             Assert.Equal(0f, game.State().Pitch);        // the pad has no smoothing
             Assert.Equal(1f, game.State().Roll);
+            game.Play("pad LeftStickUp 1", "frames 1");
+            Assert.Equal(1f, game.State().Pitch);        // stick forward dips the nose, as the key does
         }
 
         [Fact]

@@ -40,9 +40,8 @@ namespace BetterHeliControls.Input
                 rawYaw   = cfg.Bindings.PadYawSource == "Bumpers"
                     ? HeliActions.Pedals.Value
                     : actions.Look.X;
-                // The stick's Y value is negated here, before shaping, and the invert flag is
-                // applied on top of that inside Shape.
-                rawPitch = -rawPitch;
+                // The stick's Y value grows as it is pushed forward, as Cyclic.Y does with the
+                // pitch-down key, and the invert flag is applied inside Shape.
             }
             else
             {
