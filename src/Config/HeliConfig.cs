@@ -120,8 +120,8 @@ namespace BetterHeliControls.Config
         {
             // Round-tripping through JSON yields a separate object, so the base block is never
             // modified.
-            var clone = Newtonsoft.Json.JsonConvert.DeserializeObject<FlightModelBlock>(
-                Newtonsoft.Json.JsonConvert.SerializeObject(baseModel)) ?? new FlightModelBlock();
+            var clone = JsonConvert.DeserializeObject<FlightModelBlock>(
+                JsonConvert.SerializeObject(baseModel)) ?? new FlightModelBlock();
 
             // Chosen so the uncancelled share of gravity equals vertical drag at HoverSinkRate.
             // Example: 0.8 m/s with VerticalDrag 1.2 gives HoverAssist 1 − 0.098 = 0.902, and (1 −

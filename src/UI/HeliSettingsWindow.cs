@@ -8,6 +8,7 @@
  * each row resets to and checks against.
  */
 using System;
+using System.Collections.Generic;
 using BetterHeliControls.Config;
 using BetterHeliControls.Flight;
 using Newtonsoft.Json;
@@ -48,8 +49,7 @@ namespace BetterHeliControls.UI
         /// Holds one refresher per successfully wired row, in binding order, and RefreshAll replays
         /// all of them.
         /// </summary>
-        private readonly System.Collections.Generic.List<System.Action> _pull =
-            new System.Collections.Generic.List<System.Action>();
+        private readonly List<System.Action> _pull = new List<System.Action>();
 
         private HeliConfig _config;
         private FlightModelBlock _profile;
