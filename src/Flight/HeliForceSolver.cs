@@ -44,15 +44,15 @@ namespace BetterHeliControls.Flight
             // Blend from no tilt compensation toward 1/cos(tilt), capped where upDot reaches 0.4.
             float compensation = Mathf.Lerp(1f, 1f / Mathf.Max(upDot, 0.4f), m.BankCompensation);
 
-            float assistNoDamp = Gravity * m.HoverAssist * compensation;
-            float assistAgainstGravity = Gravity * (1f - m.HoverAssist);
+            float hoverLift = Gravity * m.HoverAssist * compensation;
+            float uncancelledGravity = Gravity * (1f - m.HoverAssist);
 
             // Only the hover assist is tilt-compensated. Example with HoverAssist 0.8 and
             // ClimbRate 9: full up collective adds 9 + 1.962 = 10.962 m/s² and full down gives -9,
             // so the uncancelled share of gravity is added back only when climbing.
-            float collectiveForce = st.Collective >= 0f ? st.Collective * (m.ClimbRate + assistAgainstGravity) : st.Collective * m.ClimbRate;
+            float collectiveForce = st.Collective >= 0f ? st.Collective * (m.ClimbRate + uncancelledGravity) : st.Collective * m.ClimbRate;
 
-            float amount = (assistNoDamp + collectiveForce) * f.Spool * RotorEfficiency(m, f);
+            float amount = (hoverLift + collectiveForce) * f.Spool * RotorEfficiency(m, f);
 
             float ceilSpan = f.Altitude - m.CeilingStart;
             // Thrust falls linearly above CeilingStart; with the defaults 255 and 0.02 it is
@@ -197,15 +197,15 @@ namespace BetterHeliControls.Flight
             if (speed < m.MinCoordinationSpeed) return Vector3.zero; // nothing to coordinate at a standstill
 
             // Sine of the bank angle, positive when banked right.
-            float sinPsi = -Vector3.Dot(f.Right, Vector3.up);
+            float sinBank = -Vector3.Dot(f.Right, Vector3.up);
 
             // Level-flight turn rate for this bank angle, capped at MaxTurnRate.
-            float bankSine = sinPsi / upDot;
+            float tanBank = sinBank / upDot;
             float maxRateRad = m.MaxTurnRate * Mathf.Deg2Rad;
-            // For a pure bank bankSine equals tan(bank). Example: a 30° bank at 20 m/s gives 9.81
-            // × 0.577 / 20 ≈ 0.28 rad/s, about 16°/s, under the 45°/s cap, yawing toward the
+            // For a pure bank the ratio is exactly tan(bank). Example: a 30° bank at 20 m/s gives
+            // 9.81 × 0.577 / 20 ≈ 0.28 rad/s, about 16°/s, under the 45°/s cap, yawing toward the
             // lowered side.
-            float desired = Mathf.Clamp(Gravity * bankSine / speed, -maxRateRad, maxRateRad);
+            float desired = Mathf.Clamp(Gravity * tanBank / speed, -maxRateRad, maxRateRad);
 
             // Measured yaw rate about world up.
             float measured = Vector3.Dot(f.AngularVelocity, Vector3.up);
@@ -231,10 +231,10 @@ namespace BetterHeliControls.Flight
             // Cross(up, world up) has length sin(tilt) and rotates the airframe back toward level;
             // pitch and roll inputs that add up to 1 or more, such as 0.5 each, remove it
             // entirely.
-            Vector3 correctionAxis = Vector3.Cross(f.Up, Vector3.up) * ((1f - inputMag) * m.AutoLevel * f.Spool);
+            Vector3 correctionTorque = Vector3.Cross(f.Up, Vector3.up) * ((1f - inputMag) * m.AutoLevel * f.Spool);
 
             // Envelope-limit torque gain per degree past the limit.
-            float ceilGain = EnvelopeStiffness * m.AutoLevel * f.Spool;
+            float envelopeGain = EnvelopeStiffness * m.AutoLevel * f.Spool;
 
             // Pitch limit, about the airframe's SIDE axis. Linear override past ±MaxPitchAngle.
             if (m.MaxPitchAngle > 0f)
@@ -244,7 +244,7 @@ namespace BetterHeliControls.Flight
                 // nose-up torque of 18.
                 float nose = Mathf.Atan2(-f.Forward.y, new Vector2(f.Forward.x, f.Forward.z).magnitude) * Mathf.Rad2Deg;
                 float over = Mathf.Abs(nose) - m.MaxPitchAngle;
-                if (over > 0f) correctionAxis += f.Right * (-Mathf.Sign(nose) * over * ceilGain);
+                if (over > 0f) correctionTorque += f.Right * (-Mathf.Sign(nose) * over * envelopeGain);
             }
 
             // Bank limit, about the FORWARD axis. 
@@ -254,10 +254,10 @@ namespace BetterHeliControls.Flight
                 // they still push back at full deflection.
                 float bank = Mathf.Atan2(-f.Right.y, f.Up.y) * Mathf.Rad2Deg;
                 float over = Mathf.Abs(bank) - m.MaxBankAngle;
-                if (over > 0f) correctionAxis += f.Forward * (Mathf.Sign(bank) * over * ceilGain);
+                if (over > 0f) correctionTorque += f.Forward * (Mathf.Sign(bank) * over * envelopeGain);
             }
 
-            return correctionAxis;
+            return correctionTorque;
         }
 
         private static Vector3 Flatten(Vector3 axis)

@@ -108,8 +108,8 @@ namespace BetterHeliControls.Flight
         {
             // The first motor with an engine decides; without one, fall back to having fuel.
             if (veh.motors != null)
-                foreach (var m in veh.motors)
-                    if (m?.engine != null) return m.engine.isRunning;
+                foreach (var motor in veh.motors)
+                    if (motor?.engine != null) return motor.engine.isRunning;
             return veh.vehicle != null && veh.vehicle.GetFuelLevel() > 0f;
         }
     }
