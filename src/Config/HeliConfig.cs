@@ -127,8 +127,7 @@ namespace BetterHeliControls.Config
             // Example: 0.8 m/s with VerticalDrag 1.2 gives HoverAssist 1 − 0.098 = 0.902, and (1 −
             // 0.902) × 9.81 / 1.2 ≈ 0.8 m/s. VerticalDrag 0 gives full hover, and large sink rates
             // clamp at 0.
-            float derived = 1f - HoverSinkRate * baseModel.VerticalDrag / HeliForceSolver.Gravity;
-            clone.HoverAssist = Mathf.Clamp01(derived);
+            clone.HoverAssist = Mathf.Clamp01(1f - HoverSinkRate * baseModel.VerticalDrag / HeliForceSolver.Gravity);
 
             clone.BankCompensation = BankCompensation;
             clone.AutoLevel = AutoLevel;
